@@ -1,0 +1,27 @@
+#!/usr/bin/env bash
+# Installs what is missing, starts the stand-ins on 127.0.0.1, runs the given command with their
+# settings in the environment, then stops what it started. Usage: scripts/with-stand-ins.sh CMD...
+set -euo pipefail
+root=$(cd "$(dirname "$0")/.." && pwd)
+run="$root/.run"
+mkdir -p "$run"
+cd "$root"
+
+# S3 and MinIO: s3rver 3.7.1 over TLS, with the adapter in stubs/ loaded in front of it.
+[ -d node_modules/s3rver ] || npm install --no-save --no-audit --no-fund s3rver@3.7.1 >"$run/npm.log"
+[ -f "$run/tls.crt" ] || openssl req -x509 -newkey rsa:2048 -nodes -keyout "$run/tls.key" -out "$run/tls.crt" \
+  -days 3650 -subj /CN=127.0.0.1 -addext subjectAltName=IP:127.0.0.1 2>/dev/null
+[ -f "$run/cloudfront.pem" ] || openssl genrsa -out "$run/cloudfront.pem" 2048 2>/dev/null
+export S3_PORT=${S3_PORT:-4569}
+export S3_ENDPOINT="https://127.0.0.1:$S3_PORT"
+export SSL_CERT_FILE="$run/tls.crt"
+export CLOUDFRONT_KEY="$run/cloudfront.pem"
+rm -rf "$run/s3" && mkdir -p "$run/s3"
+node -r ./stubs/s3rver-sdk4.js node_modules/s3rver/bin/s3rver.js -d "$run/s3" -a 127.0.0.1 -p "$S3_PORT" \
+  --key "$run/tls.key" --cert "$run/tls.crt" --configure-bucket primary --configure-bucket archive \
+  >"$run/s3rver.log" 2>&1 &
+s3rver=$!
+trap 'kill $s3rver 2>/dev/null || true' EXIT
+for _ in $(seq 50); do grep -q listening "$run/s3rver.log" && break; sleep 0.2; done
+
+"$@"
