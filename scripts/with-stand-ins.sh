@@ -7,6 +7,8 @@ run="$root/.run"
 mkdir -p "$run"
 cd "$root"
 
+command -v redis-server >/dev/null || { apt-get update -qq && apt-get install -y -qq redis-server >"$run/apt.log"; }
+
 # S3 and MinIO: s3rver 3.7.1 over TLS, with the adapter in stubs/ loaded in front of it.
 [ -d node_modules/s3rver ] || npm install --no-save --no-audit --no-fund s3rver@3.7.1 >"$run/npm.log"
 [ -f "$run/tls.crt" ] || openssl req -x509 -newkey rsa:2048 -nodes -keyout "$run/tls.key" -out "$run/tls.crt" \
@@ -21,7 +23,10 @@ node -r ./stubs/s3rver-sdk4.js node_modules/s3rver/bin/s3rver.js -d "$run/s3" -a
   --key "$run/tls.key" --cert "$run/tls.crt" --configure-bucket primary --configure-bucket archive \
   >"$run/s3rver.log" 2>&1 &
 s3rver=$!
-trap 'kill $s3rver 2>/dev/null || true' EXIT
+export REDIS_PORT=${REDIS_PORT:-6390}
+export REDIS_ENDPOINT="127.0.0.1:$REDIS_PORT"
+redis-server --bind 127.0.0.1 --port "$REDIS_PORT" --save '' --daemonize yes --logfile "$run/redis.log"
+trap 'kill $s3rver 2>/dev/null || true; redis-cli -p "$REDIS_PORT" shutdown nosave >/dev/null 2>&1 || true' EXIT
 for _ in $(seq 50); do grep -q listening "$run/s3rver.log" && break; sleep 0.2; done
 
 "$@"
