@@ -9,6 +9,10 @@ cd "$root"
 
 command -v redis-server >/dev/null || { apt-get update -qq && apt-get install -y -qq redis-server >"$run/apt.log"; }
 
+# pip and the uv stand-in (stubs/uv) install from the wheel folder; no package index is reachable.
+[ -d "$run/wheels" ] || python3 scripts/make_wheels.py "$run/wheels" || { apt-get update -qq && python3 scripts/make_wheels.py "$run/wheels"; }
+export PIP_FIND_LINKS="$run/wheels" PIP_NO_INDEX=1 PATH="$root/stubs/uv:$PATH"
+
 # S3 and MinIO: s3rver 3.7.1 over TLS, with the adapter in stubs/ loaded in front of it.
 [ -d node_modules/s3rver ] || npm install --no-save --no-audit --no-fund s3rver@3.7.1 >"$run/npm.log"
 [ -f "$run/tls.crt" ] || openssl req -x509 -newkey rsa:2048 -nodes -keyout "$run/tls.key" -out "$run/tls.crt" \

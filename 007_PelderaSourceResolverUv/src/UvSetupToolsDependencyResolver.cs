@@ -2,6 +2,7 @@ using Autofac.Features.Indexed;
 using Peldera.SourceResolver.Uv.CommandExecution;
 using Peldera.SourceResolver.Uv.DependencyResolution;
 using Peldera.SourceResolver.Infrastructure.MetricsCollectors;
+using Peldera.SourceResolver.Infrastructure.ScanArgumentsConfiguration;
 using Peldera.SourceResolver.PackageManagersDomain;
 using Peldera.SourceResolver.PackageManagersDomain.DependencyResolution;
 using Peldera.SourceResolver.PackageManagersDomain.Models;
@@ -19,12 +20,14 @@ internal sealed class UvSetupToolsDependencyResolver : IDependencyResolver
     private readonly IDependencyResolutionService _dependencyResolutionService;
     private readonly IUvCommandExecutor _commandExecutor;
     private readonly IUvResolutionService _resolutionService;
+    private readonly IScanArguments _scanArguments;
     private readonly IExecutionTimeCollector _executionTimeCollector;
     private readonly IFileSystem _fileSystem;
 
     public UvSetupToolsDependencyResolver(IIndex<string, IUvResolutionService> resolutionServices,
         IDependencyResolutionService dependencyResolutionService,
         IUvCommandExecutor commandExecutor,
+        IScanArgumentsProvider scanArguments,
         IExecutionTimeCollector executionTimeCollector,
         IFileSystem fileSystem)
     {
@@ -32,25 +35,36 @@ internal sealed class UvSetupToolsDependencyResolver : IDependencyResolver
         _resolutionService = resolutionServices[nameof(SetupToolsResolution)];
         _dependencyResolutionService = dependencyResolutionService;
         _commandExecutor = commandExecutor;
+        _scanArguments = scanArguments.GetScanArguments();
         _executionTimeCollector = executionTimeCollector;
         _fileSystem = fileSystem;
     }
 
     public Task<IEnumerable<DependencyResolutionResult>> ResolveDependencies(string baseDirectory, string relativeFilePath, ResolveOptions resolveOptions)
     {
-        // The options are ignored here, so the skip flag has no effect for setup-tools files.
         return _executionTimeCollector.CollectExecutionTimeForManifestFileByFlowAsync(
-            () => Resolve(baseDirectory, relativeFilePath), "DependencyResolver", relativeFilePath,
+            () => Resolve(resolveOptions, baseDirectory, relativeFilePath), "DependencyResolver", relativeFilePath,
             nameof(Uv));
     }
 
-    private async Task<IEnumerable<DependencyResolutionResult>> Resolve(string baseDirectory, string relativeFilePath)
+    private async Task<IEnumerable<DependencyResolutionResult>> Resolve(ResolveOptions resolveOptions,
+        string baseDirectory, string relativeFilePath)
     {
         // Must come first so the early return for a missing uv still reports this file with a
         // reset state.
         SetupDependencyResolutionService(relativeFilePath);
+
+        // Ignored files and partial-result scans are never resolved; they end with the Failed
+        // status and no dependencies.
+        if (((UvResolveOptions)resolveOptions).FileShouldNotBeResolved || _scanArguments.ShouldResolvePartialResults)
+        {
+            _dependencyResolutionService.SetDependencyResolverStatus(DependencyResolverStatus.Failed);
+
+            return _dependencyResolutionService.EndDependencyResolution(null, null).ToArray();
+        }
         
-        // When uv is missing the result keeps status Unknown and carries only a message.
+        // A missing uv executable ends with a message rather than a Failed status; the status
+        // stays Unknown.
         if (!await _commandExecutor.IsInstalled())
         {
             _dependencyResolutionService.SetMessage("No Uv package manager is installed");

@@ -9,8 +9,8 @@ namespace Peldera.SourceResolver.Uv.CommandExecution;
 internal interface IUvCommandExecutor : IExecutionEnvironmentInfoCommandExecutor
 {
     Task<bool> IsInstalled();
-    Task CreateVirtualEnv(string envName, string workingDirectory);
-    Task<CommandResult> GenerateDependencyTree(string venvPath, string workingFolder, string? projectName = null);
+    Task CreateVirtualEnv(string venvDirPath, string projectRoot);
+    Task<CommandResult> GenerateDependencyTree(string venvDirPath, string projectRoot, string? projectName = null);
 
     Task<CommandResult> ExecuteScriptCommand(IDictionary<string, string> proxyEnvVars,
         Dictionary<string, string> dependencyList, string additionalParameters, string workingFolder,
@@ -25,5 +25,5 @@ internal interface IUvCommandExecutor : IExecutionEnvironmentInfoCommandExecutor
     Task<CommandResult> GetProjectMetadataFromSetupTools(IDictionary<string, string> proxyEnvVars,
         string workingFolder, string projectName, string venvPath);
     
-    Task<CommandResult> GenerateUvDependencyTree(string workingFolder, string projectDirectory);
+    Task<CommandResult> GenerateUvDependencyTree(string baseDirectory, string dependencyProjectRoot);
 }

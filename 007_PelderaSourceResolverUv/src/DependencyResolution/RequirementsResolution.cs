@@ -116,6 +116,7 @@ internal sealed class RequirementsResolution : IUvResolutionService
             out var pipAdditionalParameters);
         // Strategies run lazily in priority order, and the first successful result stops further
         // attempts, so the one-by-one install only runs after the full install fails.
+        Task<InstallationResultDto>? lastAttempt = null;
         var firstValid = await _installPipDependenciesStrategies
             .OrderBy(x => x.Priority)
             .Where(strategy => strategy.CanInstall())
@@ -123,14 +124,14 @@ internal sealed class RequirementsResolution : IUvResolutionService
             .Select(async strategy =>
                 await strategy.TryInstall(venvPath, baseDirectory, requirementsFilePath, pipAdditionalParameters!,
                     commandExecutor, proxyEnvVars!))
-            .FirstOrDefaultAsync(installResult => installResult.Result.IsSuccess,
-                _cancellationToken.ScanCombinedCancellationToken);
+            .FirstOrDefaultAsync(installResult => (lastAttempt = installResult).Result.IsSuccess,
+                _cancellationToken.ScanCombinedCancellationToken) ?? lastAttempt;
 
         // If no strategy succeeds, the exception from the last strategy attempted is rethrown and
         // becomes the reported error status.
-        if (firstValid?.Result is { IsSuccess: false } && firstValid.Exception != null)
+        if (firstValid?.Result is { IsSuccess: false } && firstValid.Result.Exception != null)
         {
-            throw firstValid.Exception;
+            throw firstValid.Result.Exception;
         }
 
         return firstValid!.Result;

@@ -1,0 +1,115 @@
+// Resolver example: Resolver DIR [--uv] [--partial] [--env-info]. Builds the Autofac container the
+// way a host does (the registrar modules and the infrastructure classes), runs every resolve
+// options analyzer over the folder's files, then each file's named resolver, and prints per file
+// the resolver, status, message and dependency tree. --env-info sends the uv execution environment
+// info request through MediatR and prints what it collects.
+using System.IO.Abstractions;
+using Autofac;
+using Autofac.Extensions.DependencyInjection;
+using MediatR;
+using Microsoft.Extensions.Logging;
+using Peldera.Logging;
+using Peldera.Logging.Abstractions.Interfaces;
+using Peldera.SourceResolver.CommandExecution;
+using Peldera.SourceResolver.CommandExecution.ExecutionEnvironments;
+using Peldera.SourceResolver.Infrastructure.EmbeddedResources;
+using Peldera.SourceResolver.Infrastructure.FeatureFlags;
+using Peldera.SourceResolver.Infrastructure.MetricsCollectors;
+using Peldera.SourceResolver.Infrastructure.OperatingSystem;
+using Peldera.SourceResolver.Infrastructure.ProjectContextConfiguration;
+using Peldera.SourceResolver.Infrastructure.ScanArgumentsConfiguration;
+using Peldera.SourceResolver.Infrastructure.ScanConfiguration;
+using Peldera.SourceResolver.PackageManagersDomain.DependencyResolution;
+using Peldera.SourceResolver.PackageManagersDomain.Models.DependenciesScan;
+using Peldera.SourceResolver.PackageManagersDomain.NewTreeBuilder;
+using Peldera.SourceResolver.PackageManagersDomain.ProxyBuilder;
+using Peldera.SourceResolver.PackageManagersDomain.StoreScanFiles;
+using Peldera.SourceResolver.Uv;
+using RestSharp;
+
+var folder = Path.GetFullPath(args[0]);
+var scanArguments = new ScanArguments
+{
+    UseUvResolution = args.Contains("--uv"),
+    ShouldResolvePartialResults = args.Contains("--partial"),
+};
+var temporaryFiles = Directory.CreateTempSubdirectory("resolver").FullName;
+using var loggerFactory = LoggerFactory.Create(logging => logging.AddConsole().SetMinimumLevel(LogLevel.Warning));
+
+var builder = new ContainerBuilder();
+builder.RegisterModule<UvRegistrarModule>();
+builder.RegisterInstance<IExtendedLogger>(new ExtendedLogger(loggerFactory.CreateLogger<ExtendedLogger>()));
+builder.RegisterType<FileSystem>().As<IFileSystem>();
+builder.RegisterType<LocalCommandExecutor>().As<ICommandExecutor>();
+builder.RegisterType<EmbeddedResourceProvider>().As<IEmbeddedResourceProvider>();
+builder.RegisterType<OperatingSystemProvider>().As<IOperatingSystemProvider>();
+builder.RegisterType<FeatureFlagsProvider>().As<IFeatureFlagsProvider>();
+builder.RegisterType<ProxyBuilder>().As<IProxyBuilder>();
+builder.RegisterType<ExecutionTimeCollector>().As<IExecutionTimeCollector>();
+builder.RegisterType<DependencyResolutionService>().As<IDependencyResolutionService>();
+builder.RegisterType<ExecutionEnvironmentCollector>().AsSelf().As<IExecutionEnvironmentCollector>().SingleInstance();
+builder.RegisterType<StoreScanFiles>().As<IStoreScanFiles>().SingleInstance();
+builder.RegisterInstance<IRestClient>(new RestClient());
+builder.RegisterInstance<IScanArgumentsProvider>(new ScanArgumentsProvider(scanArguments));
+builder.RegisterInstance<IProjectContextProvider>(new ProjectContextProvider(new ProjectContext(temporaryFiles, scanArguments)));
+builder.RegisterInstance<ICancellationTokenProvider>(new CancellationTokenProvider(CancellationToken.None));
+builder.Register<IMediator>(c => new Mediator(new AutofacServiceProvider(c.Resolve<ILifetimeScope>())));
+await using var container = builder.Build();
+
+if (args.Contains("--env-info"))
+{
+    await container.Resolve<IMediator>().Send(new UvExecutionEnvironmentInfoRequest(ExecutionEnvironment.Uv));
+    foreach (var (environment, info) in container.Resolve<ExecutionEnvironmentCollector>().Collected)
+    {
+        Console.WriteLine($"{environment}: {info}");
+    }
+}
+
+var files = Directory.EnumerateFiles(folder, "*", SearchOption.AllDirectories)
+    .Select(f => Path.GetRelativePath(folder, f)).ToList();
+foreach (var analyzer in container.Resolve<IEnumerable<IResolveOptionsAnalyzer>>())
+{
+    var configuration = await analyzer.GenerateResolveOptions(files, folder);
+    foreach (var (file, options) in configuration.FileResolveConfigurations.OrderBy(c => c.Key))
+    {
+        var resolver = container.ResolveNamed<IDependencyResolver>(options.DependencyResolver);
+        foreach (var result in await resolver.ResolveDependencies(folder, file, options))
+        {
+            Console.WriteLine($"{file}: {options.DependencyResolver} {result.Status} {result.Message}");
+            Print(result.Dependencies);
+            foreach (var package in result.PotentialPrivatePackages)
+            {
+                Console.WriteLine($"  potential private package: {package.Name} {package.Version}");
+            }
+        }
+    }
+}
+
+Directory.Delete(temporaryFiles, recursive: true);
+
+// Prints each dependency below its parents, with its marks; top-level ones are those no other lists.
+static void Print(IReadOnlyCollection<ResolvedDependencyV2> dependencies)
+{
+    var byId = dependencies.ToLookup(d => new ChildDependencyId(d.Id.Name, d.Id.Version));
+    var children = dependencies.SelectMany(d => d.Children).ToHashSet();
+    void PrintBranch(ResolvedDependencyV2 dependency, string indent)
+    {
+        var marks = new[]
+        {
+            dependency.IsDirectDependency ? "direct" : null, dependency.IsDevelopment ? "development" : null,
+            dependency.IsTestDependency ? "test" : null, dependency.PotentialPrivate ? "potential private" : null,
+            dependency.AdditionalData?.ResolvedUrl is { } url ? $"{dependency.ResolvingType} {url}" : null,
+        }.Where(m => m != null);
+        Console.WriteLine($"{indent}{dependency.Id.Name} {dependency.Id.Version} ({string.Join(", ", marks)})");
+        // A package can stand twice (a required and a development pass); the child of the parent's kind is shown.
+        foreach (var child in dependency.Children.Select(c => byId[c].OrderBy(d => d.IsDevelopment != dependency.IsDevelopment).First()))
+        {
+            PrintBranch(child, indent + "  ");
+        }
+    }
+
+    foreach (var top in dependencies.Where(d => !children.Contains(new ChildDependencyId(d.Id.Name, d.Id.Version))))
+    {
+        PrintBranch(top, "  ");
+    }
+}
