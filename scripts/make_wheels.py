@@ -26,6 +26,10 @@ DEBIAN = ["python3-pipdeptree", "python3-graphviz", "python3-importlib-metadata"
 # Debian's zipp 1.0.0 needs more_itertools, which today's zipp does not: it is packed into zipp's
 # wheel, so uninstalling zipp (as the uv flow does) leaves nothing behind, as with today's zipp.
 BUNDLED = {"python3-zipp": ("python3-more-itertools", "more-itertools")}
+# Debian's pipdeptree 2.2.0 reads graphviz.backend.FORMATS, which its graphviz 0.20 moved to
+# graphviz.FORMATS, so the pair does not run together as shipped: pipdeptree reads the new place.
+PATCHES = {"pipdeptree.py": [("from graphviz import backend, Digraph", "from graphviz import FORMATS, Digraph"),
+                             ("backend.FORMATS", "FORMATS")]}
 
 
 def write_wheel(folder, name, version, metadata, files, entry_points=None):
@@ -108,6 +112,12 @@ def repack(folder, deb, work):
         files += module_files(bundled, [os.path.basename(p) for p in glob.glob(os.path.join(bundled, "[!_]*"))
                                         if not p.endswith("-info")])
         metadata = metadata.replace(f"Requires-Dist: {requirement}\n", "")
+    for index, (arcname, path) in enumerate(files):
+        if arcname in PATCHES:
+            text = open(path).read()
+            for old, new in PATCHES[arcname]:
+                text = text.replace(old, new)
+            files[index] = (arcname, text.encode())
     write_wheel(folder, name, version, metadata, files, entry_points)
 
 

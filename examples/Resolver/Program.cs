@@ -1,6 +1,7 @@
-// Resolver example: Resolver DIR [--uv] [--partial] [--env-info]. Builds the Autofac container the
-// way a host does (the registrar modules and the infrastructure classes), runs every resolve
-// options analyzer over the folder's files, then each file's named resolver, and prints per file
+// Resolver example: Resolver DIR [--uv] [--partial] [--quick] [--env-info]. Builds the Autofac
+// container the way a host does (the registrar modules and the infrastructure classes), runs every
+// resolve options analyzer (only the quick ones with --quick) over the folder's files, then each
+// file's named resolver, and prints per file
 // the resolver, status, message and dependency tree. --env-info sends the uv execution environment
 // info request through MediatR and prints what it collects.
 using System.IO.Abstractions;
@@ -24,6 +25,7 @@ using Peldera.SourceResolver.PackageManagersDomain.Models.DependenciesScan;
 using Peldera.SourceResolver.PackageManagersDomain.NewTreeBuilder;
 using Peldera.SourceResolver.PackageManagersDomain.ProxyBuilder;
 using Peldera.SourceResolver.PackageManagersDomain.StoreScanFiles;
+using Peldera.SourceResolver.Pip;
 using Peldera.SourceResolver.Uv;
 using RestSharp;
 
@@ -38,6 +40,7 @@ using var loggerFactory = LoggerFactory.Create(logging => logging.AddConsole().S
 
 var builder = new ContainerBuilder();
 builder.RegisterModule<UvRegistrarModule>();
+builder.RegisterModule<PipRegistrarModule>();
 builder.RegisterInstance<IExtendedLogger>(new ExtendedLogger(loggerFactory.CreateLogger<ExtendedLogger>()));
 builder.RegisterType<FileSystem>().As<IFileSystem>();
 builder.RegisterType<LocalCommandExecutor>().As<ICommandExecutor>();
@@ -67,7 +70,8 @@ if (args.Contains("--env-info"))
 
 var files = Directory.EnumerateFiles(folder, "*", SearchOption.AllDirectories)
     .Select(f => Path.GetRelativePath(folder, f)).ToList();
-foreach (var analyzer in container.Resolve<IEnumerable<IResolveOptionsAnalyzer>>())
+var quick = args.Contains("--quick");
+foreach (var analyzer in container.Resolve<IEnumerable<IResolveOptionsAnalyzer>>().Where(a => a.IsQuickAnalyzer == quick))
 {
     var configuration = await analyzer.GenerateResolveOptions(files, folder);
     foreach (var (file, options) in configuration.FileResolveConfigurations.OrderBy(c => c.Key))

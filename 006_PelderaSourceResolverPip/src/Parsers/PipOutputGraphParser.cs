@@ -1,5 +1,6 @@
 using System.Text.RegularExpressions;
 using Peldera.Logging.Abstractions.Interfaces;
+using Peldera.SourceResolver.PackageManagersDomain;
 using Peldera.SourceResolver.PackageManagersDomain.Models.DependenciesScan;
 using Peldera.SourceResolver.PackageManagersDomain.NewTreeBuilder;
 

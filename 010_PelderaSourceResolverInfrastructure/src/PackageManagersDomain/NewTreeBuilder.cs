@@ -81,13 +81,13 @@ public sealed class DependencyResolutionService : IDependencyResolutionService
 
     public void AddDependency(ResolvedDependencyV2 dependency) => _dependencies.Add(dependency);
 
+    /// <summary>
+    /// A parent lists each child once, by its name, with the child's current version.
+    /// </summary>
     public void AddChildDependency(ResolvedDependencyV2 parent, ResolvedDependencyV2 child)
     {
-        var childId = new ChildDependencyId(child.Id.Name, child.Id.Version);
-        if (!parent.Children.Contains(childId))
-        {
-            parent.Children.Add(childId);
-        }
+        parent.Children.RemoveAll(c => c.Name == child.Id.Name);
+        parent.Children.Add(new ChildDependencyId(child.Id.Name, child.Id.Version));
     }
 
     public void AddPotentialPrivatePackage(IEnumerable<Package>? packages) =>
