@@ -1,24 +1,18 @@
 using System.Text;
 using DormeVia.Storage.Abstractions;
-using DormeVia.Storage.Registration;
 using Microsoft.Extensions.Caching.Distributed;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Peldera.Distributed.Cache;
 using Peldera.Distributed.Cache.Redis;
-using Peldera.Distributed.Cache.Redis.Configuration;
 using Peldera.Distributed.Cache.Redis.Db;
-using Peldera.Distributed.Redis.Storage;
-using Peldera.Distributed.Serialization;
-using Peldera.Logging;
-using Peldera.Logging.Abstractions.Interfaces;
 using StackExchange.Redis;
 
 namespace Tests;
 
 /// <summary>
-/// Runs against the Redis and S3 stand-ins that scripts/with-stand-ins.sh starts (REDIS_ENDPOINT,
-/// S3_ENDPOINT); each test uses a service name of its own.
+/// The cache as examples/Cache registers it, against the Redis and S3 stand-ins that
+/// scripts/with-stand-ins.sh starts (REDIS_ENDPOINT, S3_ENDPOINT); each test uses a service name of its own.
 /// </summary>
 public sealed class CacheTests : IDisposable
 {
@@ -36,34 +30,21 @@ public sealed class CacheTests : IDisposable
 
     public void Dispose() => _services.Dispose();
 
-    private static ServiceProvider Build(string connectionString, string service)
-    {
-        var settings = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?>
+    private static ServiceProvider Build(string connectionString, string service) =>
+        new ServiceCollection().AddCache(new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?>
         {
+            ["Redis:ConnectionString"] = connectionString,
+            ["Redis:ServiceName"] = service,
+            ["Redis:MaximumAllowedExpirationTimeInMs"] = "60000",
+            ["Redis:RedisCommandNumberOfRetries"] = "1",
+            ["Redis:StoragePayloadThresholdInBytes"] = "100",
             ["Storage:Client"] = "Minio",
             ["Storage:BucketName"] = "primary",
             ["Storage:BaseStoragePath"] = "cache-tests",
             ["Minio:Endpoint"] = Environment.GetEnvironmentVariable("S3_ENDPOINT"),
             ["Minio:AccessKey"] = "S3RVER",
             ["Minio:SecretKey"] = "S3RVER",
-        }).Build();
-        return new ServiceCollection()
-            .AddStorage(settings)
-            .AddSingleton<IRedisCacheConfiguration>(new RedisCacheConfiguration
-            {
-                ConnectionString = connectionString,
-                ServiceName = service,
-                MaximumAllowedExpirationTimeInMs = 60_000,
-                RedisCommandNumberOfRetries = 1,
-                StoragePayloadThresholdInBytes = 100,
-            })
-            .AddSingleton<IRedisCacheDatabaseProvider, RedisCacheDatabaseProvider>()
-            .AddKeyedSingleton<IDistributedSerializer, JsonDistributedSerializer>("Cache")
-            .AddSingleton<IDeferredPayloadProvider, DeferredPayloadProvider>()
-            .AddSingleton<IExtendedLogger, ExtendedLogger>()
-            .AddSingleton<IDistributedCacheProvider, RedisCacheProvider>()
-            .BuildServiceProvider();
-    }
+        }).Build()).BuildServiceProvider();
 
     private Task<TimeSpan?> Ttl(string key) => _redis.KeyTimeToLiveAsync($"{_service}:{key}");
 
@@ -137,7 +118,7 @@ public sealed class CacheTests : IDisposable
     [Fact]
     public async Task DistributedCacheMapsEntryOptionsToTimeToLive()
     {
-        var cache = new MicrosoftDistributedCache(_cache);
+        var cache = _services.GetRequiredService<IDistributedCache>();
         var value = Encoding.UTF8.GetBytes("v");
 
         await cache.SetAsync("absolute", value, new DistributedCacheEntryOptions { AbsoluteExpiration = DateTimeOffset.UtcNow.AddSeconds(40) });

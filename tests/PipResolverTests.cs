@@ -15,6 +15,9 @@ namespace Tests;
 /// </summary>
 public class PipResolverTests
 {
+    private const string Requirements = "PipRequirementsDependencyResolver";
+    private const string Quick = "PipQuickRequirementsDependencyResolver";
+
     private static string Graph(DependencyResolutionResult result) =>
         string.Join(", ", result.Dependencies.Select(d =>
             $"{d.Id.Name} {d.Id.Version}{(d.IsDirectDependency ? " direct" : "")}{(d.PotentialPrivate ? " private" : "")}" +
@@ -24,10 +27,10 @@ public class PipResolverTests
     public async Task RequirementsResolveToPipdeptreesGraph()
     {
         var folder = Folder(("requirements.txt", "alpha==1.0\ngamma>=1.0,<2\n-r base.txt\n"), ("base.txt", "epsilon==0.3\n"));
-        using var container = Build(new ScanArguments(), new PipRegistrarModule());
+        using var container = Build(new ScanArguments());
 
-        Assert.Equal(new[] { "base.txt", "requirements.txt" }, (await Analyze(container, folder)).Keys.Order());
-        var result = await Resolve(container, folder, "requirements.txt");
+        Assert.Equal(new[] { "base.txt", "requirements.txt" }, (await Analyze(container, folder)).Select(c => c.File).Order());
+        var result = await Resolve(container, folder, "requirements.txt", Requirements);
 
         Assert.Equal(DependencyResolverStatus.Ok, result.Status);
         Assert.Equal("alpha 1.0 direct [beta], beta 2.0, delta 1.2, epsilon 0.3 direct, gamma 1.5 direct [delta], pip 23.2.1 direct",
@@ -38,11 +41,11 @@ public class PipResolverTests
     public async Task FailedRequirementsArePartlyResolvedOnlyForPartialScans()
     {
         var folder = Folder(("requirements.txt", "alpha==1.0\nprivate-thing==1.2\n./dist/local_pkg-1.0-py3-none-any.whl\n"));
-        using var full = Build(new ScanArguments(), new PipRegistrarModule());
-        using var partial = Build(new ScanArguments { ShouldResolvePartialResults = true }, new PipRegistrarModule());
+        using var full = Build(new ScanArguments());
+        using var partial = Build(new ScanArguments { ShouldResolvePartialResults = true });
 
-        var failed = await Resolve(full, folder, "requirements.txt");
-        var resolved = await Resolve(partial, folder, "requirements.txt");
+        var failed = await Resolve(full, folder, "requirements.txt", Requirements);
+        var resolved = await Resolve(partial, folder, "requirements.txt", Requirements);
 
         Assert.Equal(DependencyResolverStatus.InstallDependenciesFailure, failed.Status);
         Assert.Equal("Pip package manager failed - Pip package manager failed", failed.Message);
@@ -60,13 +63,13 @@ public class PipResolverTests
         var folder = Folder(("requirements.txt",
             "# pins\n--index-url https://index.invalid/simple\nalpha==1.0\ngamma>=1.0,<2\nrequests[security] == 2.31.0 ; python_version > '3' # x\n" +
             "Bad_Name!==1.0\n-r base.txt\nhashed==1.0 --hash=sha256:abc\n"), ("base.txt", "epsilon==0.3\n"));
-        using var container = Build(new ScanArguments(), new PipRegistrarModule());
+        using var container = Build(new ScanArguments());
 
-        var result = await Resolve(container, folder, "requirements.txt", quick: true);
+        var result = await Resolve(container, folder, "requirements.txt", Quick, quick: true);
 
         Assert.Equal(DependencyResolverStatus.Success, result.Status);
         Assert.Equal("alpha 1.0 direct, requests 2.31.0 direct, hashed 1.0 direct", Graph(result));
-        Assert.Equal("PipQuickRequirementsDependencyResolver", (await Analyze(container, folder, quick: true))["base.txt"].DependencyResolver);
+        Assert.Contains(("base.txt", Quick), (await Analyze(container, folder, quick: true)).Select(c => (c.File, c.Options.DependencyResolver)));
     }
 
     [Fact]

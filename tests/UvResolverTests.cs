@@ -7,6 +7,7 @@ using Peldera.SourceResolver.CommandExecution.ExecutionEnvironments;
 using Peldera.SourceResolver.Infrastructure.MetricsCollectors;
 using Peldera.SourceResolver.Infrastructure.ScanArgumentsConfiguration;
 using Peldera.SourceResolver.PackageManagersDomain;
+using Peldera.SourceResolver.PackageManagersDomain.Models;
 using Peldera.SourceResolver.PackageManagersDomain.NewTreeBuilder;
 using Peldera.SourceResolver.Uv;
 using Peldera.SourceResolver.Uv.CommandExecution;
@@ -20,6 +21,8 @@ namespace Tests;
 /// </summary>
 public class UvResolverTests
 {
+    private const string Requirements = "UvRequirementsDependencyResolver";
+    private const string SetupTools = "UvSetupToolsDependencyResolver";
     private static readonly ScanArguments Uv = new() { UseUvResolution = true };
     private static readonly ScanArguments UvPartial = new() { UseUvResolution = true, ShouldResolvePartialResults = true };
 
@@ -42,9 +45,11 @@ public class UvResolverTests
             ("uvproject/pyproject.toml", "[project]\nname = \"x\"\n"),
             ("poetry/pyproject.toml", "[tool.poetry]\nname = \"y\"\n"),
             ("notes.txt", ""));
-        using var container = Build(Uv, new UvRegistrarModule());
+        using var container = Build(Uv);
 
         var chosen = await Analyze(container, folder);
+        Dictionary<string, string> UvChoices(IEnumerable<(string File, ResolveOptions Options)> choices) => choices
+            .Where(c => c.Options.DependencyResolver.StartsWith("Uv")).ToDictionary(c => c.File, c => c.Options.DependencyResolver);
 
         Assert.Equal(new Dictionary<string, string>
         {
@@ -55,12 +60,12 @@ public class UvResolverTests
             ["lib/setup.py"] = "UvSetupToolsDependencyResolver",
             ["lib/pyproject.toml"] = "UvSetupToolsDependencyResolver",
             ["uvproject/pyproject.toml"] = "UvProjectDependencyResolver",
-        }, chosen.ToDictionary(c => c.Key, c => c.Value.DependencyResolver));
-        using var off = Build(new ScanArguments(), new UvRegistrarModule());
-        Assert.Empty(await Analyze(off, folder));
+        }, UvChoices(chosen));
+        using var off = Build(new ScanArguments());
+        Assert.Empty(UvChoices(await Analyze(off, folder)));
         // setup.cfg, and setup.py beside a pyproject.toml, are chosen but not resolved.
-        Assert.Equal(DependencyResolverStatus.Failed, (await Resolve(container, folder, "app/setup.cfg")).Status);
-        Assert.Equal(DependencyResolverStatus.Failed, (await Resolve(container, folder, "lib/setup.py")).Status);
+        Assert.Equal(DependencyResolverStatus.Failed, (await Resolve(container, folder, "app/setup.cfg", SetupTools)).Status);
+        Assert.Equal(DependencyResolverStatus.Failed, (await Resolve(container, folder, "lib/setup.py", SetupTools)).Status);
     }
 
     [Fact]
@@ -68,9 +73,9 @@ public class UvResolverTests
     {
         var folder = Folder(("requirements.txt",
             "# pins and ranges\n--index-url https://index.invalid/simple\nalpha==1.0\ngamma>=1.0,<2\n"));
-        using var container = Build(Uv, new UvRegistrarModule());
+        using var container = Build(Uv);
 
-        var result = await Resolve(container, folder, "requirements.txt");
+        var result = await Resolve(container, folder, "requirements.txt", Requirements);
 
         Assert.Equal(DependencyResolverStatus.Success, result.Status);
         Assert.Equal("alpha 1.0 direct [beta], beta 2.0, gamma 1.5 direct [delta], delta 1.2", Tree(result));
@@ -82,11 +87,11 @@ public class UvResolverTests
         var folder = Folder(("requirements.txt",
             "alpha==1.0 ; python_version > '3'\n--trusted-host example.invalid\nprivate-thing==1.2  # comment\n" +
             "git+https://git.invalid/repo.git@v1.2#egg=Private_Pkg\nbare-private\n"));
-        using var full = Build(Uv, new UvRegistrarModule());
-        using var partial = Build(UvPartial, new UvRegistrarModule());
+        using var full = Build(Uv);
+        using var partial = Build(UvPartial);
 
-        var failed = await Resolve(full, folder, "requirements.txt");
-        var resolved = await Resolve(partial, folder, "requirements.txt");
+        var failed = await Resolve(full, folder, "requirements.txt", Requirements);
+        var resolved = await Resolve(partial, folder, "requirements.txt", Requirements);
 
         Assert.Equal(DependencyResolverStatus.InstallDependenciesFailure, failed.Status);
         Assert.StartsWith("Uv package manager failed - ", failed.Message);
@@ -100,9 +105,9 @@ public class UvResolverTests
     public async Task WhenEveryStrategyFailsTheLastStrategysErrorIsReported()
     {
         var folder = Folder(("requirements.txt", "no such >= package\n"));
-        using var container = Build(UvPartial, new UvRegistrarModule());
+        using var container = Build(UvPartial);
 
-        var result = await Resolve(container, folder, "requirements.txt");
+        var result = await Resolve(container, folder, "requirements.txt", Requirements);
 
         Assert.Equal(DependencyResolverStatus.InstallDependenciesFailure, result.Status);
         Assert.Equal("Uv package manager failed - Uv package manager failed", result.Message);
@@ -114,9 +119,9 @@ public class UvResolverTests
         var folder = Folder(("pyproject.toml",
             "[project]\nname = \"p\"\nversion = \"0.1.0\"\ndependencies = [\"alpha==1.0\"]\n" +
             "[project.optional-dependencies]\nextra1 = [\"epsilon\"]\n[dependency-groups]\ndev = [\"zeta\"]\ntest = [\"eta\"]\n"));
-        using var container = Build(Uv, new UvRegistrarModule());
+        using var container = Build(Uv);
 
-        var result = await Resolve(container, folder, "pyproject.toml");
+        var result = await Resolve(container, folder, "pyproject.toml", "UvProjectDependencyResolver");
 
         Assert.Equal(DependencyResolverStatus.Success, result.Status);
         Assert.Equal("alpha 1.0 direct [beta], beta 2.0, epsilon 0.3 direct dev, zeta 3.0 direct dev [delta], " +
@@ -129,9 +134,9 @@ public class UvResolverTests
         var folder = Folder(("setup.py",
             "from setuptools import setup\nsetup(name='sample', version='0.1', py_modules=[], " +
             "install_requires=['gamma'], extras_require={'dev': ['zeta']})\n"));
-        using var container = Build(Uv, new UvRegistrarModule());
+        using var container = Build(Uv);
 
-        var result = await Resolve(container, folder, "setup.py");
+        var result = await Resolve(container, folder, "setup.py", SetupTools);
 
         Assert.Equal(DependencyResolverStatus.Success, result.Status);
         Assert.Equal("gamma 1.5 direct [delta], delta 1.2, zeta 3.0 direct dev [delta], delta 1.2 dev", Tree(result));
@@ -141,7 +146,7 @@ public class UvResolverTests
     public async Task MissingUvIsReportedAndEnvironmentInfoCarriesItsVersion()
     {
         var folder = Folder(("requirements.txt", "alpha==1.0\n"));
-        using var container = Build(Uv, new UvRegistrarModule());
+        using var container = Build(Uv);
         await container.Resolve<IMediator>().Send(new UvExecutionEnvironmentInfoRequest(ExecutionEnvironment.Uv));
         Assert.Equal("0.7.0", container.Resolve<ExecutionEnvironmentCollector>().Collected[ExecutionEnvironment.Uv].PackageManagerVersion);
 
@@ -149,7 +154,7 @@ public class UvResolverTests
         Environment.SetEnvironmentVariable("PATH", string.Join(':', path!.Split(':').Where(p => !File.Exists(Path.Combine(p, "uv")))));
         try
         {
-            var result = await Resolve(container, folder, "requirements.txt");
+            var result = await Resolve(container, folder, "requirements.txt", Requirements);
             Assert.Equal(DependencyResolverStatus.Unknown, result.Status);
             Assert.Equal("No Uv package manager is installed", result.Message);
         }

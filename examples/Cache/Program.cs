@@ -1,8 +1,6 @@
 // Cache example: reads the settings file named first, builds the cache the way a host does
-// (storage for large payloads, the Redis classes, RedisCacheProvider and MicrosoftDistributedCache),
-// then runs each call named after it and prints what comes back.
+// (CacheServices), then runs each call named after it and prints what comes back.
 using System.Text;
-using DormeVia.Storage.Registration;
 using Microsoft.Extensions.Caching.Distributed;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
@@ -10,25 +8,11 @@ using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using Peldera.Distributed.Cache;
 using Peldera.Distributed.Cache.Redis;
-using Peldera.Distributed.Cache.Redis.Configuration;
-using Peldera.Distributed.Cache.Redis.Db;
-using Peldera.Distributed.Redis.Storage;
-using Peldera.Distributed.Serialization;
-using Peldera.Logging;
-using Peldera.Logging.Abstractions.Interfaces;
 
 var builder = Host.CreateEmptyApplicationBuilder(new HostApplicationBuilderSettings());
 builder.Configuration.AddJsonFile(Path.GetFullPath(args[0])).AddEnvironmentVariables();
 builder.Logging.AddConfiguration(builder.Configuration.GetSection("Logging")).AddConsole();
-builder.AddStorage();
-builder.Services
-    .AddSingleton<IRedisCacheConfiguration>(builder.Configuration.GetSection("Redis").Get<RedisCacheConfiguration>()!)
-    .AddSingleton<IRedisCacheDatabaseProvider, RedisCacheDatabaseProvider>()
-    .AddKeyedSingleton<IDistributedSerializer, JsonDistributedSerializer>("Cache")
-    .AddSingleton<IDeferredPayloadProvider, DeferredPayloadProvider>()
-    .AddSingleton<IExtendedLogger, ExtendedLogger>()
-    .AddSingleton<IDistributedCacheProvider, RedisCacheProvider>()
-    .AddSingleton<IDistributedCache>(sp => new MicrosoftDistributedCache(sp.GetRequiredService<IDistributedCacheProvider>()));
+builder.Services.AddCache(builder.Configuration);
 
 using var host = builder.Build();
 var cache = host.Services.GetRequiredService<IDistributedCacheProvider>();

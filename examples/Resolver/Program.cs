@@ -1,33 +1,18 @@
 // Resolver example: Resolver DIR [--uv] [--partial] [--quick] [--env-info]. Builds the Autofac
-// container the way a host does (the registrar modules and the infrastructure classes), runs every
-// resolve options analyzer (only the quick ones with --quick) over the folder's files, then each
-// file's named resolver, and prints per file
-// the resolver, status, message and dependency tree. --env-info sends the uv execution environment
+// container the way a host does (ResolverContainer), runs every resolve options analyzer (only the
+// quick ones with --quick) over the folder's files, then each file's named resolver, and prints per
+// file the resolver, status, message and dependency tree. --env-info sends the uv execution environment
 // info request through MediatR and prints what it collects.
-using System.IO.Abstractions;
 using Autofac;
-using Autofac.Extensions.DependencyInjection;
 using MediatR;
 using Microsoft.Extensions.Logging;
 using Peldera.Logging;
-using Peldera.Logging.Abstractions.Interfaces;
-using Peldera.SourceResolver.CommandExecution;
 using Peldera.SourceResolver.CommandExecution.ExecutionEnvironments;
-using Peldera.SourceResolver.Infrastructure.EmbeddedResources;
-using Peldera.SourceResolver.Infrastructure.FeatureFlags;
 using Peldera.SourceResolver.Infrastructure.MetricsCollectors;
-using Peldera.SourceResolver.Infrastructure.OperatingSystem;
-using Peldera.SourceResolver.Infrastructure.ProjectContextConfiguration;
 using Peldera.SourceResolver.Infrastructure.ScanArgumentsConfiguration;
-using Peldera.SourceResolver.Infrastructure.ScanConfiguration;
 using Peldera.SourceResolver.PackageManagersDomain.DependencyResolution;
 using Peldera.SourceResolver.PackageManagersDomain.Models.DependenciesScan;
-using Peldera.SourceResolver.PackageManagersDomain.NewTreeBuilder;
-using Peldera.SourceResolver.PackageManagersDomain.ProxyBuilder;
-using Peldera.SourceResolver.PackageManagersDomain.StoreScanFiles;
-using Peldera.SourceResolver.Pip;
 using Peldera.SourceResolver.Uv;
-using RestSharp;
 
 var folder = Path.GetFullPath(args[0]);
 var scanArguments = new ScanArguments
@@ -38,26 +23,8 @@ var scanArguments = new ScanArguments
 var temporaryFiles = Directory.CreateTempSubdirectory("resolver").FullName;
 using var loggerFactory = LoggerFactory.Create(logging => logging.AddConsole().SetMinimumLevel(LogLevel.Warning));
 
-var builder = new ContainerBuilder();
-builder.RegisterModule<UvRegistrarModule>();
-builder.RegisterModule<PipRegistrarModule>();
-builder.RegisterInstance<IExtendedLogger>(new ExtendedLogger(loggerFactory.CreateLogger<ExtendedLogger>()));
-builder.RegisterType<FileSystem>().As<IFileSystem>();
-builder.RegisterType<LocalCommandExecutor>().As<ICommandExecutor>();
-builder.RegisterType<EmbeddedResourceProvider>().As<IEmbeddedResourceProvider>();
-builder.RegisterType<OperatingSystemProvider>().As<IOperatingSystemProvider>();
-builder.RegisterType<FeatureFlagsProvider>().As<IFeatureFlagsProvider>();
-builder.RegisterType<ProxyBuilder>().As<IProxyBuilder>();
-builder.RegisterType<ExecutionTimeCollector>().As<IExecutionTimeCollector>();
-builder.RegisterType<DependencyResolutionService>().As<IDependencyResolutionService>();
-builder.RegisterType<ExecutionEnvironmentCollector>().AsSelf().As<IExecutionEnvironmentCollector>().SingleInstance();
-builder.RegisterType<StoreScanFiles>().As<IStoreScanFiles>().SingleInstance();
-builder.RegisterInstance<IRestClient>(new RestClient());
-builder.RegisterInstance<IScanArgumentsProvider>(new ScanArgumentsProvider(scanArguments));
-builder.RegisterInstance<IProjectContextProvider>(new ProjectContextProvider(new ProjectContext(temporaryFiles, scanArguments)));
-builder.RegisterInstance<ICancellationTokenProvider>(new CancellationTokenProvider(CancellationToken.None));
-builder.Register<IMediator>(c => new Mediator(new AutofacServiceProvider(c.Resolve<ILifetimeScope>())));
-await using var container = builder.Build();
+await using var container = ResolverContainer.Build(scanArguments,
+    new ExtendedLogger(loggerFactory.CreateLogger<ExtendedLogger>()), temporaryFiles);
 
 if (args.Contains("--env-info"))
 {
