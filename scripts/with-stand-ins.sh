@@ -10,7 +10,7 @@ cd "$root"
 command -v redis-server >/dev/null || { apt-get update -qq && apt-get install -y -qq redis-server >"$run/apt.log"; }
 
 # pip and the uv stand-in (stubs/uv) install from the wheel folder; no package index is reachable.
-[ -d "$run/wheels" ] || python3 scripts/make_wheels.py "$run/wheels" || { apt-get update -qq && python3 scripts/make_wheels.py "$run/wheels"; }
+ls "$run"/wheels/pipdeptree-*.whl >/dev/null 2>&1 || python3 scripts/make_wheels.py "$run/wheels" || { apt-get update -qq && python3 scripts/make_wheels.py "$run/wheels"; }
 export PIP_FIND_LINKS="$run/wheels" PIP_NO_INDEX=1 PATH="$root/stubs/uv:$PATH"
 
 # S3 and MinIO: s3rver 3.7.1 over TLS, with the adapter in stubs/ loaded in front of it.
