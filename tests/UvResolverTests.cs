@@ -9,6 +9,7 @@ using Peldera.SourceResolver.Infrastructure.ScanArgumentsConfiguration;
 using Peldera.SourceResolver.PackageManagersDomain;
 using Peldera.SourceResolver.PackageManagersDomain.Models;
 using Peldera.SourceResolver.PackageManagersDomain.NewTreeBuilder;
+using Peldera.SourceResolver.PackageManagersDomain.StoreScanFiles;
 using Peldera.SourceResolver.Uv;
 using Peldera.SourceResolver.Uv.CommandExecution;
 using Peldera.SourceResolver.Uv.Parsers;
@@ -61,6 +62,9 @@ public class UvResolverTests
             ["lib/pyproject.toml"] = "UvSetupToolsDependencyResolver",
             ["uvproject/pyproject.toml"] = "UvProjectDependencyResolver",
         }, UvChoices(chosen));
+        // Every chosen file is stored for the scan.
+        Assert.Subset(container.Resolve<StoreScanFiles>().StoredFiles.Select(f => Path.GetRelativePath(folder, f)).ToHashSet(),
+            UvChoices(chosen).Keys.ToHashSet());
         using var off = Build(new ScanArguments());
         Assert.Empty(UvChoices(await Analyze(off, folder)));
         // setup.cfg, and setup.py beside a pyproject.toml, are chosen but not resolved.

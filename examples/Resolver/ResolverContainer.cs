@@ -38,7 +38,7 @@ public static class ResolverContainer
         builder.RegisterType<ExecutionTimeCollector>().As<IExecutionTimeCollector>();
         builder.RegisterType<DependencyResolutionService>().As<IDependencyResolutionService>();
         builder.RegisterType<ExecutionEnvironmentCollector>().AsSelf().As<IExecutionEnvironmentCollector>().SingleInstance();
-        builder.RegisterType<StoreScanFiles>().As<IStoreScanFiles>().SingleInstance();
+        builder.RegisterType<StoreScanFiles>().AsSelf().As<IStoreScanFiles>().SingleInstance();
         builder.RegisterInstance<IRestClient>(new RestClient());
         builder.RegisterInstance<IScanArgumentsProvider>(new ScanArgumentsProvider(scanArguments));
         builder.RegisterInstance<IProjectContextProvider>(new ProjectContextProvider(new ProjectContext(temporaryFiles, scanArguments)));
