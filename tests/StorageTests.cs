@@ -78,17 +78,19 @@ public class StorageTests
     [InlineData("Minio")]
     public async Task PreSignedLinksUploadAndDownloadThroughTheSecondaryBucket(string client)
     {
-        using var services = AddStorage(client);
+        using var services = new ServiceCollection()
+            .AddStorage(Settings(client, ("Storage:SecondaryBuckets:archive:BaseStoragePath", "links"))).BuildServiceProvider();
         var generator = services.GetRequiredKeyedService<IPreSignedUrlGenerator>("archive");
         var storage = services.GetRequiredKeyedService<IStorageClient>("archive");
         var key = $"{Guid.NewGuid():N}.txt";
         using var http = new HttpClient();
 
-        var put = await http.PutAsync(await generator.GenerateUploadUrlAsync(key), new StringContent("linked"));
+        // A path that starts with "/" stays under the base path, where the client finds it.
+        var put = await http.PutAsync(await generator.GenerateUploadUrlAsync("/" + key), new StringContent("linked"));
         put.EnsureSuccessStatusCode();
 
         Assert.Equal("linked", await http.GetStringAsync(await generator.GenerateDownloadUrlAsync(key)));
-        Assert.True(await storage.ExistsAsync(key));
+        Assert.Equal(new[] { $"links/{key}" }, await storage.ListObjectsWithPrefixAsync(key));
         await Assert.ThrowsAsync<ArgumentOutOfRangeException>(() => generator.GenerateDownloadUrlAsync(key, TimeSpan.Zero));
     }
 
@@ -100,6 +102,26 @@ public class StorageTests
         Assert.NotNull(services.GetService<IAmazonS3>());
         Assert.Null(services.GetService<IStorageClient>());
         Assert.Null(services.GetService<IPreSignedUrlGenerator>());
+    }
+
+    [Fact]
+    public void S3RegistrationTakesTheGivenRegionWithoutCredentials()
+    {
+        // The SDK's default chain finds these keys first, so it asks no metadata service.
+        Environment.SetEnvironmentVariable("AWS_ACCESS_KEY_ID", "S3RVER");
+        Environment.SetEnvironmentVariable("AWS_SECRET_ACCESS_KEY", "S3RVER");
+        try
+        {
+            var settings = new ConfigurationBuilder().AddInMemoryCollection([KeyValuePair.Create("AWS:Region", (string?)"us-east-1")]).Build();
+            using var services = new ServiceCollection().AddS3(settings, region: Amazon.RegionEndpoint.EUWest1).BuildServiceProvider();
+
+            Assert.Equal(Amazon.RegionEndpoint.EUWest1, services.GetRequiredService<IAmazonS3>().Config.RegionEndpoint);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("AWS_ACCESS_KEY_ID", null);
+            Environment.SetEnvironmentVariable("AWS_SECRET_ACCESS_KEY", null);
+        }
     }
 
     [Fact]

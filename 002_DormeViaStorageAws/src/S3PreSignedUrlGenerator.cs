@@ -11,6 +11,7 @@ public sealed partial class S3PreSignedUrlGenerator : IPreSignedUrlGenerator
     private readonly ILogger<S3PreSignedUrlGenerator> logger;
     private readonly IAmazonS3 amazonS3Client;
     private readonly string _bucketName;
+    private readonly string _baseStoragePath;
     private readonly TimeSpan _defaultExpiration;
 
     public S3PreSignedUrlGenerator(ILogger<S3PreSignedUrlGenerator> logger,
@@ -20,6 +21,7 @@ public sealed partial class S3PreSignedUrlGenerator : IPreSignedUrlGenerator
         this.logger = logger;
         this.amazonS3Client = amazonS3Client;
         _bucketName = options.BucketName;
+        _baseStoragePath = options.BaseStoragePath;
         // Converted once here, so every request without an explicit expiration shares this
         // lifetime.
         _defaultExpiration = TimeSpan.FromMinutes(options.UrlExpirationInMinutes);
@@ -43,6 +45,8 @@ public sealed partial class S3PreSignedUrlGenerator : IPreSignedUrlGenerator
         // Runs before any client call, so a zero or negative lifetime (for example a default from
         // UrlExpirationInMinutes of 0) fails fast instead of producing an already-expired link.
         ArgumentOutOfRangeException.ThrowIfLessThanOrEqual(expiration, TimeSpan.Zero, "Expiration must be positive.");
+        // The key lies under the base path, as the storage client stores it.
+        objectRelativePath = StoragePath.Combine(_baseStoragePath, objectRelativePath);
 
         LogGeneratePreSignedUrl(logger, httpVerb == HttpVerb.GET ? "download" : "upload", objectRelativePath, _bucketName);
         try

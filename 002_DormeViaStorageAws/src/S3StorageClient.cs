@@ -39,11 +39,10 @@ public sealed partial class S3StorageClient : IStorageClient
     ArgumentException.ThrowIfNullOrWhiteSpace(relativePath);
     ArgumentException.ThrowIfNullOrWhiteSpace(destRelativePath);
     var originalDestRelativePath = destRelativePath;
-    // Path.Combine returns the second argument alone when it is rooted, so a relative path that
-    // starts with a separator bypasses the base path. On Windows it joins with a backslash, which
-    // S3 stores as a literal character in the key.
-    relativePath = Path.Combine(_baseStoragePath, relativePath);
-    destRelativePath = Path.Combine(_baseStoragePath, destRelativePath);
+    // StoragePath.Combine joins with "/" on every host and keeps a path that starts with a
+    // separator under the base path.
+    relativePath = StoragePath.Combine(_baseStoragePath, relativePath);
+    destRelativePath = StoragePath.Combine(_baseStoragePath, destRelativePath);
 
     LogCopyObject(_logger, relativePath, destRelativePath, overwrite, _bucketName);
     try
@@ -89,7 +88,7 @@ public sealed partial class S3StorageClient : IStorageClient
   public async Task DeleteObjectAsync(string relativePath, CancellationToken cancellationToken = default)
   {
     ArgumentException.ThrowIfNullOrWhiteSpace(relativePath);
-    relativePath = Path.Combine(_baseStoragePath, relativePath);
+    relativePath = StoragePath.Combine(_baseStoragePath, relativePath);
 
     var objectRequest = new DeleteObjectRequest
     {
@@ -142,7 +141,7 @@ public sealed partial class S3StorageClient : IStorageClient
     CancellationToken cancellationToken = default)
   {
     ArgumentException.ThrowIfNullOrWhiteSpace(prefix);
-    prefix = Path.Combine(_baseStoragePath, prefix);
+    prefix = StoragePath.Combine(_baseStoragePath, prefix);
 
     LogListObjectsWithPrefix(_logger, _bucketName, prefix);
     List<string> bucketObjects = [];
@@ -182,7 +181,7 @@ public sealed partial class S3StorageClient : IStorageClient
     CancellationToken cancellationToken = default)
   {
     ArgumentException.ThrowIfNullOrWhiteSpace(prefix);
-    prefix = Path.Combine(_baseStoragePath, prefix);
+    prefix = StoragePath.Combine(_baseStoragePath, prefix);
     
     ListObjectsV2Request request = new()
     {
@@ -216,7 +215,7 @@ public sealed partial class S3StorageClient : IStorageClient
   public async Task<Stream> GetObjectAsync(string relativePath, CancellationToken cancellationToken = default)
   {
     ArgumentException.ThrowIfNullOrWhiteSpace(relativePath);
-    relativePath = Path.Combine(_baseStoragePath, relativePath);
+    relativePath = StoragePath.Combine(_baseStoragePath, relativePath);
 
     LogGetObject(_logger, relativePath, "stream", _bucketName);
     var objectRequest = new GetObjectRequest
@@ -249,7 +248,7 @@ public sealed partial class S3StorageClient : IStorageClient
   {
     ArgumentException.ThrowIfNullOrWhiteSpace(relativePath);
     ArgumentException.ThrowIfNullOrWhiteSpace(localPath);
-    relativePath = Path.Combine(_baseStoragePath, relativePath);
+    relativePath = StoragePath.Combine(_baseStoragePath, relativePath);
 
     LogGetObject(_logger, relativePath, localPath, _bucketName);
     var objectRequest = new GetObjectRequest
@@ -281,7 +280,7 @@ public sealed partial class S3StorageClient : IStorageClient
   {
     // Unlike the other entry points this does not validate its argument, so an empty path checks
     // the base path itself.
-    relativePath = Path.Combine(_baseStoragePath, relativePath);
+    relativePath = StoragePath.Combine(_baseStoragePath, relativePath);
     var objectRequest = new GetObjectMetadataRequest
     {
       BucketName = _bucketName,
@@ -392,7 +391,7 @@ public sealed partial class S3StorageClient : IStorageClient
       // Prefixing happens only after the existence check, because ExistsAsync adds the base path
       // itself; moving this line earlier would check a doubly-prefixed key. The catch below then
       // logs the prefixed key.
-      request.Key = Path.Combine(_baseStoragePath, request.Key);
+      request.Key = StoragePath.Combine(_baseStoragePath, request.Key);
       // Each upload creates and disposes its own TransferUtility over the shared client; large
       // inputs may be sent as multipart uploads.
       using var fileTransferUtility = new TransferUtility(_s3Client);

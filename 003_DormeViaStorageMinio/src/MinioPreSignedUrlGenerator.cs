@@ -42,11 +42,11 @@ public sealed partial class MinioPreSignedUrlGenerator : IPreSignedUrlGenerator
         // A zero or negative lifetime is rejected before any storage call.
         ArgumentOutOfRangeException.ThrowIfLessThanOrEqual(expiration.Value, TimeSpan.Zero, "Expiration must be positive.");
 
-        // An empty base path still combines harmlessly; only null skips it. Path.Combine uses the
-        // host's separator and drops the base when relativePath is rooted.
+        // An empty base path still combines harmlessly; only null skips it. The key is joined
+        // with "/" on every host, and a path that starts with "/" stays under the base.
         if (_baseStoragePath != null)
         {
-            relativePath = Path.Combine(_baseStoragePath, relativePath);
+            relativePath = StoragePath.Combine(_baseStoragePath, relativePath);
         }
 
         // Logs the combined key, so the log shows the object name actually signed.
@@ -85,7 +85,7 @@ public sealed partial class MinioPreSignedUrlGenerator : IPreSignedUrlGenerator
 
         if (_baseStoragePath != null)
         {
-            relativePath = Path.Combine(_baseStoragePath, relativePath);
+            relativePath = StoragePath.Combine(_baseStoragePath, relativePath);
         }
 
         LogGeneratePreSignedUrl(_logger, "upload", relativePath, _bucketName);

@@ -38,8 +38,8 @@ public sealed partial class MinioStorageClient : IStorageClient
       throw new DuplicatedObjectException();
     }
 
-    relativePath = Path.Combine(_baseStoragePath, relativePath);
-    destRelativePath = Path.Combine(_baseStoragePath, destRelativePath);
+    relativePath = StoragePath.Combine(_baseStoragePath, relativePath);
+    destRelativePath = StoragePath.Combine(_baseStoragePath, destRelativePath);
     LogCopyObject(_logger, relativePath, destRelativePath, overwrite, _bucketName);
     try
     {
@@ -59,7 +59,7 @@ public sealed partial class MinioStorageClient : IStorageClient
   public async Task DeleteObjectAsync(string relativePath, CancellationToken cancellationToken = default)
   {
     ArgumentException.ThrowIfNullOrWhiteSpace(relativePath);
-    relativePath = Path.Combine(_baseStoragePath, relativePath);
+    relativePath = StoragePath.Combine(_baseStoragePath, relativePath);
 
     LogDeleteObject(_logger, relativePath, _bucketName);
     try
@@ -95,7 +95,7 @@ public sealed partial class MinioStorageClient : IStorageClient
     CancellationToken cancellationToken = default)
   {
     ArgumentException.ThrowIfNullOrWhiteSpace(prefix);
-    prefix = Path.Combine(_baseStoragePath, prefix);
+    prefix = StoragePath.Combine(_baseStoragePath, prefix);
 
     LogListObjectsWithPrefix(_logger, _bucketName, prefix);
     try
@@ -113,7 +113,7 @@ public sealed partial class MinioStorageClient : IStorageClient
     [EnumeratorCancellation] CancellationToken cancellationToken = default)
   {
     ArgumentException.ThrowIfNullOrWhiteSpace(prefix);
-    prefix = Path.Combine(_baseStoragePath, prefix);
+    prefix = StoragePath.Combine(_baseStoragePath, prefix);
 
     LogListObjectsWithPrefix(_logger, _bucketName, prefix);
     await foreach (var key in ListObjects(prefix, cancellationToken))
@@ -125,7 +125,7 @@ public sealed partial class MinioStorageClient : IStorageClient
   public async Task<Stream> GetObjectAsync(string relativePath, CancellationToken cancellationToken = default)
   {
     ArgumentException.ThrowIfNullOrWhiteSpace(relativePath);
-    relativePath = Path.Combine(_baseStoragePath, relativePath);
+    relativePath = StoragePath.Combine(_baseStoragePath, relativePath);
 
     LogGetObject(_logger, relativePath, "stream", _bucketName);
     var content = new MemoryStream();
@@ -140,7 +140,7 @@ public sealed partial class MinioStorageClient : IStorageClient
   {
     ArgumentException.ThrowIfNullOrWhiteSpace(relativePath);
     ArgumentException.ThrowIfNullOrWhiteSpace(localPath);
-    relativePath = Path.Combine(_baseStoragePath, relativePath);
+    relativePath = StoragePath.Combine(_baseStoragePath, relativePath);
 
     LogGetObject(_logger, relativePath, localPath, _bucketName);
     return GetObject(relativePath, localPath, new GetObjectArgs().WithFile(localPath), cancellationToken);
@@ -148,7 +148,7 @@ public sealed partial class MinioStorageClient : IStorageClient
 
   public async Task<bool> ExistsAsync(string relativePath, CancellationToken cancellationToken = default)
   {
-    relativePath = Path.Combine(_baseStoragePath, relativePath);
+    relativePath = StoragePath.Combine(_baseStoragePath, relativePath);
 
     LogCheckObjectExists(_logger, relativePath, _bucketName);
     try
@@ -195,7 +195,7 @@ public sealed partial class MinioStorageClient : IStorageClient
       throw new DuplicatedObjectException();
     }
 
-    relativePath = Path.Combine(_baseStoragePath, relativePath);
+    relativePath = StoragePath.Combine(_baseStoragePath, relativePath);
     try
     {
       // The SDK needs the size up front; a stream that cannot seek is read into memory first,

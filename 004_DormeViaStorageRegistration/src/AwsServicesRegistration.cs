@@ -76,13 +76,12 @@ public static class AwsServicesRegistration
         if (awsCredentials is not null)
         {
             awsOptions.Credentials = awsCredentials;
+        }
 
-            // A region argument is applied only together with explicit credentials; passed alone
-            // it is ignored and the configured region stays.
-            if (region is not null)
-            {
-                awsOptions.Region = region;
-            }
+        // A region argument wins over the configured region, with or without credentials.
+        if (region is not null)
+        {
+            awsOptions.Region = region;
         }
 
         // One shared S3 client for the whole container, so the singleton clients that depend on it
