@@ -30,7 +30,15 @@ s3rver=$!
 export REDIS_PORT=${REDIS_PORT:-6390}
 export REDIS_ENDPOINT="127.0.0.1:$REDIS_PORT"
 redis-server --bind 127.0.0.1 --port "$REDIS_PORT" --save '' --daemonize yes --logfile "$run/redis.log"
-trap 'kill $s3rver 2>/dev/null || true; redis-cli -p "$REDIS_PORT" shutdown nosave >/dev/null 2>&1 || true' EXIT
+# A one-node Redis cluster that serves every hash slot.
+export REDIS_CLUSTER_PORT=${REDIS_CLUSTER_PORT:-6391}
+export REDIS_CLUSTER_ENDPOINT="127.0.0.1:$REDIS_CLUSTER_PORT"
+trap 'kill $s3rver 2>/dev/null || true; for p in "$REDIS_PORT" "$REDIS_CLUSTER_PORT"; do redis-cli -p "$p" shutdown nosave >/dev/null 2>&1 || true; done' EXIT
+rm -f "$run/nodes.conf"
+redis-server --bind 127.0.0.1 --port "$REDIS_CLUSTER_PORT" --save '' --daemonize yes --logfile "$run/redis-cluster.log" \
+  --cluster-enabled yes --cluster-config-file "$run/nodes.conf" --cluster-announce-ip 127.0.0.1
+for _ in $(seq 50); do redis-cli -p "$REDIS_CLUSTER_PORT" cluster addslotsrange 0 16383 >/dev/null 2>&1 && break; sleep 0.2; done
+for _ in $(seq 50); do redis-cli -p "$REDIS_CLUSTER_PORT" cluster info | grep -q cluster_state:ok && break; sleep 0.2; done
 for _ in $(seq 50); do grep -q listening "$run/s3rver.log" && break; sleep 0.2; done
 
 "$@"

@@ -30,7 +30,7 @@ public sealed class CacheTests : IDisposable
 
     public void Dispose() => _services.Dispose();
 
-    private static ServiceProvider Build(string connectionString, string service) =>
+    private static ServiceProvider Build(string connectionString, string service, string? storageEndpoint = null) =>
         new ServiceCollection().AddCache(new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?>
         {
             ["Redis:ConnectionString"] = connectionString,
@@ -41,7 +41,7 @@ public sealed class CacheTests : IDisposable
             ["Storage:Client"] = "Minio",
             ["Storage:BucketName"] = "primary",
             ["Storage:BaseStoragePath"] = "cache-tests",
-            ["Minio:Endpoint"] = Environment.GetEnvironmentVariable("S3_ENDPOINT"),
+            ["Minio:Endpoint"] = storageEndpoint ?? Environment.GetEnvironmentVariable("S3_ENDPOINT"),
             ["Minio:AccessKey"] = "S3RVER",
             ["Minio:SecretKey"] = "S3RVER",
         }).Build()).BuildServiceProvider();
@@ -71,20 +71,26 @@ public sealed class CacheTests : IDisposable
         Assert.Null(await _cache.GetValue<string>("text"));
     }
 
-    [Fact]
-    public async Task RemoveByPrefixRemovesOnlyThisServicesMatchingKeys()
+    [Theory]
+    [InlineData("REDIS_ENDPOINT")]
+    // A cluster node, where the matching keys lie in several hash slots.
+    [InlineData("REDIS_CLUSTER_ENDPOINT")]
+    public async Task RemoveByPrefixRemovesOnlyThisServicesMatchingKeys(string endpoint)
     {
-        using var other = Build(Environment.GetEnvironmentVariable("REDIS_ENDPOINT")!, _service + "-other");
+        using var services = Build(Environment.GetEnvironmentVariable(endpoint)!, _service);
+        using var other = Build(Environment.GetEnvironmentVariable(endpoint)!, _service + "-other");
+        var cache = services.GetRequiredService<IDistributedCacheProvider>();
         var otherCache = other.GetRequiredService<IDistributedCacheProvider>();
-        await _cache.PutValue("user:1", 1, TimeSpan.FromSeconds(30));
-        await _cache.PutValue("user:2", 2, TimeSpan.FromSeconds(30));
-        await _cache.PutValue("order:1", 3, TimeSpan.FromSeconds(30));
-        await otherCache.PutValue("user:1", 4, TimeSpan.FromSeconds(30));
+        await cache.PutValue("user:1", 1, TimeSpan.FromSeconds(30));
+        await cache.PutValue("user:2", 2, TimeSpan.FromSeconds(30));
+        await cache.PutValue("user:3", 3, TimeSpan.FromSeconds(30));
+        await cache.PutValue("order:1", 4, TimeSpan.FromSeconds(30));
+        await otherCache.PutValue("user:1", 5, TimeSpan.FromSeconds(30));
 
-        Assert.Equal(2, await _cache.RemoveByPrefix("user:"));
+        Assert.Equal(3, await cache.RemoveByPrefix("user:"));
 
-        Assert.Equal(3, await _cache.GetValue<int>("order:1"));
-        Assert.Equal(4, await otherCache.GetValue<int>("user:1"));
+        Assert.Equal(4, await cache.GetValue<int>("order:1"));
+        Assert.Equal(5, await otherCache.GetValue<int>("user:1"));
     }
 
     [Fact]
@@ -99,6 +105,15 @@ public sealed class CacheTests : IDisposable
         var stored = await _services.GetRequiredService<IStorageClient>().ListObjectsWithPrefixAsync(_service);
         Assert.Single(stored);
         Assert.Contains("\"IsInStorage\":true", (string?)await _redis.StringGetAsync($"{_service}:large"));
+
+        // Storage that cannot be reached reads as a miss and keeps the entry; an entry that cannot
+        // be read is deleted.
+        using var unreachable = Build(Environment.GetEnvironmentVariable("REDIS_ENDPOINT")!, _service, "https://127.0.0.1:1");
+        Assert.Null(await unreachable.GetRequiredService<IDistributedCacheProvider>().GetValue<string>("large"));
+        Assert.Equal(large, await _cache.GetValue<string>("large"));
+        await _redis.StringSetAsync($"{_service}:broken", "not json");
+        Assert.Null(await _cache.GetValue<string>("broken"));
+        Assert.False(await _redis.KeyExistsAsync($"{_service}:broken"));
     }
 
     [Fact]

@@ -1,3 +1,4 @@
+using DormeVia.Storage.Abstractions;
 using Peldera.Distributed.Cache.Redis.Configuration;
 using Peldera.Distributed.Cache.Redis.Db;
 using Peldera.Distributed.Redis.Common;
@@ -10,6 +11,7 @@ using Polly;
 using Polly.Contrib.WaitAndRetry;
 using Polly.Retry;
 using StackExchange.Redis;
+using System.Text.Json;
 using CommandFlags = StackExchange.Redis.CommandFlags;
 
 namespace Peldera.Distributed.Cache.Redis;
@@ -97,10 +99,14 @@ public class RedisCacheProvider : IDistributedCacheProvider
                 Key = key,
             });
 
-            // Any other failure, such as an entry that fails to deserialize, deletes the key so
-            // the next write replaces it. This runs synchronously and can itself throw if Redis is
-            // unreachable.
-            redisDb?.KeyDelete(FormatCacheKey(key, serviceName));
+            // An entry that fails to deserialize, or whose payload is gone from storage, is
+            // deleted so the next write replaces it; a timeout or a storage or network failure
+            // keeps the entry. The delete is fire-and-forget, so it cannot throw out of this read.
+            if (e is JsonException or ObjectNotFoundException)
+            {
+                redisDb?.KeyDelete(FormatCacheKey(key, serviceName), CommandFlags.FireAndForget);
+            }
+
             return default;
         }
     }
@@ -381,7 +387,15 @@ public class RedisCacheProvider : IDistributedCacheProvider
 
     private async Task<long> DeleteKeysAsync(IDatabase redisDb, RedisKey[] keys)
     {
-        return (long)await _retryPolicy.ExecuteAsync(async () => await redisDb.ExecuteAsync("UNLINK", keys.Select(k => (object)k).ToArray()));
+        // A cluster refuses a multi-key command over several hash slots, so each slot's keys are
+        // unlinked together.
+        var removed = 0L;
+        foreach (var slotKeys in keys.GroupBy(k => _redisDatabaseProvider.ConnectionMultiplexer.HashSlot(k)))
+        {
+            removed += (long)await _retryPolicy.ExecuteAsync(async () => await redisDb.ExecuteAsync("UNLINK", slotKeys.Select(k => (object)k).ToArray()));
+        }
+
+        return removed;
     }
 
     /// <summary>
