@@ -62,13 +62,13 @@ public class PipResolverTests
     {
         var folder = Folder(("requirements.txt",
             "# pins\n--index-url https://index.invalid/simple\nalpha==1.0\ngamma>=1.0,<2\nrequests[security] == 2.31.0 ; python_version > '3' # x\n" +
-            "Bad_Name!==1.0\n-r base.txt\nhashed==1.0 --hash=sha256:abc\n"), ("base.txt", "epsilon==0.3\n"));
+            "Bad_Name!==1.0\n-r base.txt\nhashed==1.0 --hash=sha256:abc\ntorch==2.1.0+cpu\n"), ("base.txt", "epsilon==0.3\n"));
         using var container = Build(new ScanArguments());
 
         var result = await Resolve(container, folder, "requirements.txt", Quick, quick: true);
 
         Assert.Equal(DependencyResolverStatus.Success, result.Status);
-        Assert.Equal("alpha 1.0 direct, requests 2.31.0 direct, hashed 1.0 direct", Graph(result));
+        Assert.Equal("alpha 1.0 direct, requests 2.31.0 direct, hashed 1.0 direct, torch 2.1.0+cpu direct", Graph(result));
         Assert.Contains(("base.txt", Quick), (await Analyze(container, folder, quick: true)).Select(c => (c.File, c.Options.DependencyResolver)));
     }
 
@@ -115,8 +115,10 @@ public class PipResolverTests
     {
         var names = new PipRequirementsParser().ParsePackagesNames([
             "My_Pkg>=1.0; python_version<'3.11'", "git+https://host/repo.git#egg=Egg_Name", "a>=1,<2", "", "plain.name",
+            "Extra_Pkg[security,socks]>=2.0", "-r base.txt", "--index-url https://index.invalid/simple", "-e .",
+            "https://host/pkg-1.0-py3-none-any.whl",
         ]);
 
-        Assert.Equal(new[] { "my-pkg", "egg-name", "a", "plain.name" }, names);
+        Assert.Equal(new[] { "my-pkg", "egg-name", "a", "plain.name", "extra-pkg" }, names);
     }
 }

@@ -12,6 +12,7 @@ using Peldera.SourceResolver.PackageManagersDomain.NewTreeBuilder;
 using Peldera.SourceResolver.PackageManagersDomain.StoreScanFiles;
 using Peldera.SourceResolver.Uv;
 using Peldera.SourceResolver.Uv.CommandExecution;
+using Peldera.SourceResolver.Uv.DependencyResolution;
 using Peldera.SourceResolver.Uv.Parsers;
 using static Tests.ResolverHost;
 
@@ -40,7 +41,8 @@ public class UvResolverTests
     {
         var folder = Folder(
             ("requirements.txt", "alpha==1.0\n-r base.txt\n-r missing.txt\n-r ../outside.txt\n"),
-            ("base.txt", "beta==2.0\n"),
+            // Files that reference each other, and themselves, end the walk.
+            ("base.txt", "beta==2.0\n-r deps/more.txt\n"), ("deps/more.txt", "-r ../base.txt\n-r more.txt\n"),
             ("app/setup.py", ""), ("app/setup.cfg", ""),
             ("lib/setup.py", ""), ("lib/pyproject.toml", "[tool.setuptools]\n"),
             ("uvproject/pyproject.toml", "[project]\nname = \"x\"\n"),
@@ -56,6 +58,7 @@ public class UvResolverTests
         {
             ["requirements.txt"] = "UvRequirementsDependencyResolver",
             ["base.txt"] = "UvRequirementsDependencyResolver",
+            ["deps/more.txt"] = "UvRequirementsDependencyResolver",
             ["app/setup.py"] = "UvSetupToolsDependencyResolver",
             ["app/setup.cfg"] = "UvSetupToolsDependencyResolver",
             ["lib/setup.py"] = "UvSetupToolsDependencyResolver",
@@ -147,6 +150,25 @@ public class UvResolverTests
     }
 
     [Fact]
+    public async Task SetupToolsManifestGivenRelativeToTheBaseDirectoryResolves()
+    {
+        const string setup = "from setuptools import setup\nsetup(name='{0}', version='0.1', py_modules=[], install_requires=['gamma'])\n";
+        var folder = Folder(("setup.py", string.Format(setup, "top")), ("sub/setup.py", string.Format(setup, "sub")));
+        using var container = Build(Uv);
+        var resolution = container.ResolveNamed<IUvResolutionService>(nameof(SetupToolsResolution));
+
+        // The current directory is not the base directory, so neither path may be read against it.
+        foreach (var manifest in new[] { "setup.py", "sub/setup.py" })
+        {
+            var service = container.Resolve<IDependencyResolutionService>();
+            await resolution.ResolveDependencies(service, container.Resolve<IUvCommandExecutor>(), folder, manifest);
+            var result = service.EndDependencyResolution().Single();
+
+            Assert.Equal((DependencyResolverStatus.Success, "gamma 1.5 direct [delta], delta 1.2"), (result.Status, Tree(result)));
+        }
+    }
+
+    [Fact]
     public async Task MissingUvIsReportedAndEnvironmentInfoCarriesItsVersion()
     {
         var folder = Folder(("requirements.txt", "alpha==1.0\n"));
@@ -169,6 +191,17 @@ public class UvResolverTests
     }
 
     [Fact]
+    public void RequirementNamesLeaveOutExtrasOptionsAndUrls()
+    {
+        var names = new UvRequirementsParser().ParsePackagesNames([
+            "Extra_Pkg[security,socks]>=2.0", "-r base.txt", "--index-url https://index.invalid/simple", "-e .",
+            "https://host/pkg-1.0-py3-none-any.whl", "git+https://host/repo.git#egg=Egg_Name", "named @ https://host/named.whl",
+        ]);
+
+        Assert.Equal(new[] { "extra-pkg", "egg-name", "named" }, names);
+    }
+
+    [Fact]
     public void NativeTreeRowsTakeTheirGroupFromTheNearestAnnotatedAncestor()
     {
         var rows = UvTreeRow.ParseNativeProjectTree(
@@ -181,18 +214,25 @@ public class UvResolverTests
     [Fact]
     public async Task FlagCollectorKeepsOnlyReachableIndexesAndConstraintsInsideTheProject()
     {
-        var folder = Folder(("project/app/constraints.txt", "delta<2\n"), ("outside.txt", "delta<2\n"));
+        var folder = Folder(("project/app/constraints.txt", "delta<2\n"), ("project/app/more constraints.txt", "delta<2\n"),
+            ("outside.txt", "delta<2\n"));
         var app = Path.Combine(folder, "project", "app");
         var collector = new RequirementFileFlagCollector(new RestSharp.RestClient(), new System.IO.Abstractions.FileSystem());
 
+        var index = Environment.GetEnvironmentVariable("S3_ENDPOINT");
+
         await collector.UpdateIndexOptions("--index-url https://index.invalid/simple");
         await collector.UpdateIndexOptions("-i not-a-url");
+        await collector.UpdateIndexOptions($"--extra-index-url {index}/primary");
+        await collector.UpdateIndexOptions($"--extra-index-url {index}/archive");
         collector.UpdateGeneralOptions("--trusted-host example.org");
         await collector.UpdateInstallOptions(app, "-c constraints.txt");
+        await collector.UpdateInstallOptions(app, "-c \"more constraints.txt\"");
         await collector.UpdateInstallOptions(app, "--constraint missing.txt");
         await collector.UpdateInstallOptions(app, "-c ../../outside.txt");
 
-        Assert.Equal("--trusted-host example.org --constraint constraints.txt", collector.GetOptions());
+        Assert.Equal($"--extra-index-url {index}/primary --extra-index-url {index}/archive --trusted-host example.org " +
+                     "--constraint 'constraints.txt' --constraint 'more constraints.txt'", collector.GetOptions());
     }
 
     [Fact]

@@ -115,8 +115,8 @@ internal sealed class UvExecutionEnvironmentAnalyzer : IExecutionEnvironmentAnal
             else if (file.EndsWith(Constants.SetupPyFile, StringComparison.InvariantCultureIgnoreCase))
             {
                 // For "lib/setup.py" this looks for "lib/pyproject.toml" in the matched list;
-                // Replace acts on every occurrence of the name in the path.
-                if(matchingFiles.Contains(file.Replace(Constants.SetupPyFile, Constants.PyProjectTomlFile)))
+                // Replace acts on every occurrence of the name in the path, in any letter case.
+                if(matchingFiles.Contains(file.Replace(Constants.SetupPyFile, Constants.PyProjectTomlFile, StringComparison.InvariantCultureIgnoreCase)))
                     continue;
             }
             else if (file.EndsWith(Constants.SetupCfgFile, StringComparison.InvariantCultureIgnoreCase))

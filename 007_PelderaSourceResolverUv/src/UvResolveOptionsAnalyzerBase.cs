@@ -307,6 +307,13 @@ internal abstract class UvResolveOptionsAnalyzerBase : IResolveOptionsAnalyzer
                     continue;
                 }
 
+                // A file already reached is not read again, so files that reference each other,
+                // or themselves, end the walk.
+                if (referencedFiles.Contains(referencedFilePathRelative))
+                {
+                    continue;
+                }
+
                 referencedFiles.Add(referencedFilePathRelative);
                 referencedFiles = await CheckForReferencedFiles(referencedFilePathRelative, baseDirectory,
                     referencedFiles);

@@ -115,9 +115,9 @@ internal sealed class PipCommandExecutor(
         }
 
         var script = fileSystem.Path.Combine(workingFolder, fileSystem.Path.GetRandomFileName());
+        using var deleteScript = new Disposable(() => fileSystem.File.Delete(script), logger);
         await fileSystem.File.WriteAllTextAsync(script, (await template.ReadToEndAsync(cancellationToken))
             .Replace("{packages}", packages.ToString()).Replace("{packagesCount}", count.ToString()), cancellationToken);
-        using var deleteScript = new Disposable(() => fileSystem.File.Delete(script), logger);
 
         var command = $"bash {PathUtil.SanitizeFilePath(operatingSystemProvider, script)}";
         logger.Info($"Executing `{command}` in {nameof(workingFolder)}={workingFolder}");

@@ -99,7 +99,7 @@ internal sealed class InstallDependenciesOneByOneStrategy : IInstallPipDependenc
 
             // Option lines are not packages. They feed the flag collector, so every requirement
             // read afterwards picks up the index, constraint and host options gathered so far.
-            if (IsAdditionalOption(directoryName, formattedLine))
+            if (await IsAdditionalOption(directoryName, formattedLine))
             {
                 continue;
             }
@@ -194,7 +194,7 @@ internal sealed class InstallDependenciesOneByOneStrategy : IInstallPipDependenc
         return Regex.Replace(inputValue, @";.*", string.Empty).Trim();
     }
 
-    private bool IsAdditionalOption(string directoryName, string line)
+    private async Task<bool> IsAdditionalOption(string directoryName, string line)
     {
         // A nested "-r" file is skipped and its requirements are not installed by this strategy.
         if (line.StartsWith("-r"))
@@ -204,13 +204,13 @@ internal sealed class InstallDependenciesOneByOneStrategy : IInstallPipDependenc
     
         if (line.StartsWith("-i") || line.StartsWith("--index-url") || line.StartsWith("--extra-index-url"))
         {
-            _requirementFileFlagCollector.UpdateIndexOptions(line);
+            await _requirementFileFlagCollector.UpdateIndexOptions(line);
             return true;
         }
     
         if (line.StartsWith("-c") || line.StartsWith("--constraint"))
         {
-            _requirementFileFlagCollector.UpdateInstallOptions(directoryName, line);
+            await _requirementFileFlagCollector.UpdateInstallOptions(directoryName, line);
             return true;
         }
 

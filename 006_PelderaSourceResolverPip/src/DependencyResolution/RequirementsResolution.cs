@@ -178,7 +178,7 @@ internal sealed class RequirementsResolution: IPipResolutionService
                 IsDirectDependency: true,
                 IsDevelopment: false,
                 ResolvingType: ResolvingModuleType.Local,
-                IsProductionDependency: false,
+                IsProductionDependency: true,
                 IsTransitiveDependency: false,
                 new ResolvedDependencyAdditionalData { ResolvedUrl = wheel.OriginalUrl }));
         }

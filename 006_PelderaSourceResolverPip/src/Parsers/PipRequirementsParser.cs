@@ -7,6 +7,9 @@ namespace Peldera.SourceResolver.Pip.Parsers;
 /// </summary>
 public sealed class PipRequirementsParser : IPipRequirementsParser
 {
+    private static readonly Regex OptionOrUrlLine = new(@"^\s*(-|[A-Za-z][A-Za-z0-9+.\-]*://)", RegexOptions.Compiled);
+    private static readonly Regex Extras = new(@"\[[^\]]*\]", RegexOptions.Compiled);
+
     public IEnumerable<string> ParsePackagesNames(IEnumerable<string> requirementsFileLines)
     {
         var rawList = new List<string>();
@@ -30,9 +33,15 @@ public sealed class PipRequirementsParser : IPipRequirementsParser
                 continue;
             }
 
-            // Drops the environment marker after ";". A line that starts with ";" leaves nothing
-            // and is skipped.
-            var lineWithoutEnv = rawLine.Split(';')[0];
+            // Option lines (-r, --index-url, -e ...) and URLs without an egg fragment name no
+            // package.
+            if (OptionOrUrlLine.IsMatch(rawLine))
+                continue;
+
+            // Drops the environment marker after ";", then extras such as "[security,socks]", so
+            // the name keeps no bracket and the comma between extras splits nothing. A line that
+            // starts with ";" leaves nothing and is skipped.
+            var lineWithoutEnv = Extras.Replace(rawLine.Split(';')[0], string.Empty);
             
             if (lineWithoutEnv.Length < 1) 
                 continue;

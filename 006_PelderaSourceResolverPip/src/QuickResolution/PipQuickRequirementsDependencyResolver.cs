@@ -25,7 +25,8 @@ internal sealed class PipQuickRequirementsDependencyResolver(
     private const string HashMarker = "--";
     
     private static readonly Regex ValidNameRegex = new("^[a-zA-Z0-9._-]+$", RegexOptions.Compiled);
-    private static readonly Regex ValidVersionRegex = new("^[a-zA-Z0-9._-]+$", RegexOptions.Compiled);
+    // "+" starts a local version label, as in "1.0+cpu".
+    private static readonly Regex ValidVersionRegex = new("^[a-zA-Z0-9._+-]+$", RegexOptions.Compiled);
 
     public Task<IEnumerable<DependencyResolutionResult>> ResolveDependencies(
         string baseDirectory,

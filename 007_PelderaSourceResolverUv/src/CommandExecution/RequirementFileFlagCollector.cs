@@ -12,7 +12,7 @@ namespace Peldera.SourceResolver.Uv.CommandExecution;
 
 /// <summary>
 /// Accumulates pip options found in requirement files across calls; later matches overwrite
-/// single-valued options, and constraints build up.
+/// single-valued options, and extra indexes and constraints build up.
 /// </summary>
 internal sealed class RequirementFileFlagCollector : IRequirementFileFlagCollector
 {
@@ -23,7 +23,7 @@ internal sealed class RequirementFileFlagCollector : IRequirementFileFlagCollect
     private readonly IFileSystem _fileSystem;
 
     private IList<string> Constraints { get; }
-    private string ExtraIndexUrl { get; set; }
+    private IList<string> ExtraIndexUrls { get; }
     private string IndexUrl { get; set; }
     private string TrustedHost { get; set; }
 
@@ -33,6 +33,7 @@ internal sealed class RequirementFileFlagCollector : IRequirementFileFlagCollect
         )
     {
         Constraints = new List<string>();
+        ExtraIndexUrls = new List<string>();
         _restClient = restClient;
         _fileSystem = fileSystem;
     }
@@ -63,7 +64,7 @@ internal sealed class RequirementFileFlagCollector : IRequirementFileFlagCollect
                     IndexUrl = value;
                     break;
                 case "--extra-index-url":
-                    ExtraIndexUrl = value;
+                    ExtraIndexUrls.Add(value);
                     break;
             }
         }
@@ -140,11 +141,11 @@ internal sealed class RequirementFileFlagCollector : IRequirementFileFlagCollect
     {
         var indexOption = string.IsNullOrEmpty(IndexUrl) ? string.Empty : "--index-url " + IndexUrl;
         var trustedHostOption = string.IsNullOrEmpty(TrustedHost) ? string.Empty : "--trusted-host " + TrustedHost;
-        var extraIndexOption = string.IsNullOrEmpty(ExtraIndexUrl) ? string.Empty : "--extra-index-url " + ExtraIndexUrl;
+        var extraIndexOption = string.Join(' ', ExtraIndexUrls.Select(url => "--extra-index-url " + url));
         // The running string is trimmed at each step so no leading space remains before the first
-        // "--constraint".
+        // "--constraint". Each path is single-quoted so the shell keeps one with spaces whole.
         var constraints = Constraints.Aggregate(string.Empty,
-            (current, constraint) => (current + " --constraint " + constraint).Trim());
+            (current, constraint) => (current + " --constraint '" + constraint + "'").Trim());
 
         // Empty options leave extra spaces inside the string; only the ends are trimmed.
         return $"{indexOption} {extraIndexOption} {trustedHostOption} {constraints}".Trim();

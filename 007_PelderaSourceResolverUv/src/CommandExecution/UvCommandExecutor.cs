@@ -111,11 +111,12 @@ internal sealed class UvCommandExecutor : IUvCommandExecutor
         string venvPath, CancellationToken cancellationToken)
     {
         const string destinationScriptFileName = "InstallOneByOne.sh";
-        var scriptFileContent =
-            await new StreamReader(_embeddedResourceProvider.GetResourceStream<IAssemblyAnchor>(
-                $"Templates.{destinationScriptFileName}")).ReadToEndAsync(cancellationToken);
+        using var scriptReader = new StreamReader(_embeddedResourceProvider.GetResourceStream<IAssemblyAnchor>(
+            $"Templates.{destinationScriptFileName}"));
+        var scriptFileContent = await scriptReader.ReadToEndAsync(cancellationToken);
         var scriptFile = _fileSystem.Path.Combine(workingFolder, _fileSystem.Path.GetRandomFileName());
-        var disposableScriptFile = new Disposable(DeleteFile(scriptFile), _logger);
+        // Disposed right after the run below, and by the using when writing or running throws.
+        using var disposableScriptFile = new Disposable(DeleteFile(scriptFile), _logger);
 
         var scriptPackages = new StringBuilder();
         var packageCount = 0;

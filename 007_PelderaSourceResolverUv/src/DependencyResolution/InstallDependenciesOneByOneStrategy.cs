@@ -81,7 +81,7 @@ internal sealed class InstallDependenciesOneByOneStrategy : IInstallPipDependenc
             // Environment markers after ';' are dropped so the same requirement with different
             // markers yields one key.
             var lineWithoutMarker = RemoveMarkers(noComment);
-            if (IsAdditionalOption(directoryName, lineWithoutMarker))
+            if (await IsAdditionalOption(directoryName, lineWithoutMarker))
             {
                 continue;
             }
@@ -170,7 +170,7 @@ internal sealed class InstallDependenciesOneByOneStrategy : IInstallPipDependenc
         return Regex.Replace(inputValue, ";.*", string.Empty).Trim();
     }
 
-    private bool IsAdditionalOption(string directoryName, string line)
+    private async Task<bool> IsAdditionalOption(string directoryName, string line)
     {
         // Nested "-r" files are skipped and never installed one by one.
         if (line.StartsWith("-r"))
@@ -181,13 +181,13 @@ internal sealed class InstallDependenciesOneByOneStrategy : IInstallPipDependenc
         if (line.StartsWith("-i") || line.StartsWith("--index-url") ||
             line.StartsWith("--extra-index-url"))
         {
-            _requirementFileFlagCollector.UpdateIndexOptions(line);
+            await _requirementFileFlagCollector.UpdateIndexOptions(line);
             return true;
         }
 
         if (line.StartsWith("-c") || line.StartsWith("--constraint"))
         {
-            _requirementFileFlagCollector.UpdateInstallOptions(directoryName, line);
+            await _requirementFileFlagCollector.UpdateInstallOptions(directoryName, line);
             return true;
         }
 

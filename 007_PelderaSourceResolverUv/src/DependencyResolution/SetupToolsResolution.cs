@@ -83,7 +83,9 @@ internal sealed class SetupToolsResolution : IUvResolutionService
         var workingFolder = _fileSystem.Path.Combine(baseDirectory, _fileSystem.Path.GetDirectoryName(manifestFilePath) ?? string.Empty);
         await commandExecutor.CreateVirtualEnv(venvPath, workingFolder);
 
-        var manifestPath = _fileSystem.Path.GetDirectoryName(manifestFilePath) ?? ".";
+        // The manifest's folder as joined to the base directory above, so a manifest given
+        // relative to the base resolves against it, not against the current directory.
+        var manifestPath = workingFolder;
 
         // A manifest in the base directory yields "."; otherwise the path gets a "./" prefix (".\"
         // on Windows), e.g. "sub/setup.py" gives "./sub". The install options and the extras

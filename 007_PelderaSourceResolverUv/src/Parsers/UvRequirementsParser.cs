@@ -4,6 +4,9 @@ namespace Peldera.SourceResolver.Uv.Parsers;
 
 public sealed class UvRequirementsParser : IUvRequirementsParser
 {
+    private static readonly Regex OptionOrUrlLine = new(@"^\s*(-|[A-Za-z][A-Za-z0-9+.\-]*://)", RegexOptions.Compiled);
+    private static readonly Regex Extras = new(@"\[[^\]]*\]", RegexOptions.Compiled);
+
     public IEnumerable<string> ParsePackagesNames(IEnumerable<string> requirementsFileLines)
     {
         var packages = new List<string>();
@@ -24,12 +27,16 @@ public sealed class UvRequirementsParser : IUvRequirementsParser
                 continue;
             }
 
+            // Option lines (-r, --index-url, -e ...) and URLs without an egg fragment name no
+            // package.
+            if (OptionOrUrlLine.IsMatch(line)) continue;
+
             // Remove environment markers: ; python_version<'3.11', etc.
             var lineWithoutEnv = line.Split(';');
             if (lineWithoutEnv.Length < 1) continue;
 
-            // Split the package part on ',', '&' and '|'
-            var packagePart = lineWithoutEnv[0]
+            // Drop extras such as "[security,socks]", then split the package part on ',', '&' and '|'
+            var packagePart = Extras.Replace(lineWithoutEnv[0], string.Empty)
                 .Split(new[] { ',', '&', '|' })
                 .Select(p => p.Replace("(", string.Empty).Trim())
                 .Where(p => !string.IsNullOrWhiteSpace(p)); // avoid empty strings (maybe space)
